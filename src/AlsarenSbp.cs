@@ -196,7 +196,7 @@ namespace Brarovo.Front.Api.VeldeDex
         }
 
         /// <summary>
-        /// STARTED orders are deleted at the bank. PAID ones are refunded for the full stored sum.
+        /// NEW orders are deleted at the bank. PAID ones are refunded for the full stored sum.
         /// Either way the status is saved as CANCELED, regardless of the bank's answer. When a
         /// refund Send returns null, the method returns before RemoveData, so the record stays
         /// stored.
@@ -210,7 +210,7 @@ namespace Brarovo.Front.Api.VeldeDex
                 PluginContext.Log.InfoFormat("Не найдены данные по orderId : {0}", id);
                 return;
             }
-            if (data.status == OrderStatusEnum.STARTED)
+            if (data.status == OrderStatusEnum.NEW)
             {
                 Send("/api/payment/v1/orders/" + data?.request.order, new { }, Method.DELETE);
 

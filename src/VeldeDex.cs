@@ -144,11 +144,7 @@ namespace Brarovo.Front.Api.VeldeDex
                     PluginContext.Log.Error(ex.ToString());
                 }
             }));
-            subscriptions.Push(PluginContext.Notifications.OrderBillCancelled.Subscribe(delegate ((IOrder Order, IUser) context)
-            {
-                PluginContext.Log.Info("OrderBillCancelled");
-                AlsarenSbp.CancelAndReturn(context.Order.Id);
-            }));
+            subscriptions.Push(PluginContext.Notifications.OrderBillCancelled.Select(context => context.Order).Subscribe(new OrderBillWatcher()));
             subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(new Func<Guid, CashCheque>(this.CashCheque)));
             subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
             subscriptions.Push(PluginContext.Notifications.BeforeDoCheque.Subscribe(new Action<ValueTuple<IOrder, IReadOnlyCollection<IPaymentItem>, IOperationService, IViewManager>>(this.BeforeDoCheque)));
