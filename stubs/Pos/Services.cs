@@ -54,6 +54,8 @@ namespace Stubs.Pos
 
         public IDisposable Subscribe(Func<Guid, TCheque> handler) => Registration.Add(handlers, handler);
 
+        public bool HasHandlers { get { lock (handlers) return handlers.Count > 0; } }
+
         public List<TCheque> Raise(Guid orderId)
         {
             List<Func<Guid, TCheque>> current;

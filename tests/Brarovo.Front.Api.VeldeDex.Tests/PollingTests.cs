@@ -1,0 +1,84 @@
+using System.Linq;
+using Brarovo.Front.Api.Data.Orders;
+using Stubs.Pos;
+using Xunit;
+
+namespace Brarovo.Front.Api.VeldeDex.Tests
+{
+    [Collection("plugin")]
+    public class PollingTests
+    {
+        private readonly PluginFixture f;
+
+        public PollingTests(PluginFixture f)
+        {
+            this.f = f;
+        }
+
+        [Fact]
+        public void Polling_PaysAndClosesTheOrder_OnceTheCustomerPaid()
+        {
+            using (f.Set("use_cash_links", false))
+            {
+                Order order = f.PaidOrder(900);
+
+                PaymentItem item = Assert.Single(order.Items);
+                Assert.Equal(f.Sbp, item.Type);
+                Assert.Equal(900m, item.Sum);
+                Assert.True(item.IsProcessed);
+                Assert.Equal(OrderStatusEnum.PAID, PluginFixture.Record(order.Id).status);
+                Assert.True(f.HasMessage("notification from AlsarenSbp: Order " + order.Number + " was paid"));
+            }
+        }
+
+        [Fact]
+        public void Polling_CancelsADeclinedQr_AndWaitsWhileTheOrderIsLocked()
+        {
+            using (f.Set("use_cash_links", false))
+            {
+                Order declined = f.Host.CreateOrder(250);
+                f.Host.PrintBill(declined);
+                f.Customer("decline", PluginFixture.Record(declined.Id).response.qrId);
+                Assert.True(PluginFixture.WaitFor(() => PluginFixture.Record(declined.Id).status == OrderStatusEnum.CANCELED));
+                Assert.Equal("DECLINED", PluginFixture.Record(declined.Id).payment.paymentStatus);
+                Assert.Empty(declined.Items);
+                Assert.Equal(OrderStatus.Bill, declined.Status);
+
+                Order locked = f.Host.CreateOrder(260);
+                f.Host.PrintBill(locked);
+                locked.IsLocked = true;
+                f.Customer("pay", PluginFixture.Record(locked.Id).response.qrId);
+                Assert.True(PluginFixture.WaitFor(() => f.HasMessage("Заказ заблокирован, для добавления оплаты Alsaren QR необходимо выйти из режима заказа")));
+                Assert.Equal(OrderStatusEnum.NEW, PluginFixture.Record(locked.Id).status);
+                locked.IsLocked = false;
+                Assert.True(PluginFixture.WaitFor(() => locked.Status == OrderStatus.Closed));
+            }
+        }
+
+        [Fact]
+        public void CourierNotice_IsPostedForAPaidDelivery_ToItsCourierOrElseTheStoredUser()
+        {
+            using (f.Set("use_cash_links", false))
+            using (f.Set("user_id", f.Cashier.Id))
+            {
+                User courier = f.Host.AddUser("Курьер", "9999");
+                Order delivery = f.Host.CreateOrder(700, delivery: true, courier: courier);
+                f.Host.AddPayment(delivery, f.Cash, 700);
+                f.Host.PrintBill(delivery);
+                f.Customer("pay", PluginFixture.Record(delivery.Id).response.qrId);
+                Assert.True(PluginFixture.WaitFor(() => delivery.Status == OrderStatus.Closed));
+                Assert.Equal(f.Sbp, Assert.Single(delivery.Items).Type);
+
+                Order noCourier = f.Host.CreateOrder(710, delivery: true);
+                f.Host.PrintBill(noCourier);
+                f.Customer("pay", PluginFixture.Record(noCourier.Id).response.qrId);
+                Assert.True(PluginFixture.WaitFor(() => noCourier.Status == OrderStatus.Closed));
+
+                var notices = f.Server.CourierNotices;
+                Assert.Equal(courier.Id, notices.Single(n => n.OrderNumber == delivery.Number).DriverId);
+                Assert.Equal(f.Cashier.Id, notices.Single(n => n.OrderNumber == noCourier.Number).DriverId);
+                Assert.All(notices, n => Assert.Equal("AlsarenQrCode", n.OrderType));
+            }
+        }
+    }
+}
