@@ -219,12 +219,12 @@ namespace Brarovo.Front.Api.VeldeDex
                 VeldeDex.SetType(VeldeDex.PaymentType, request.orderId, request.sum, request.sum, request.sum, PluginContext.Operations, false);
                 this.BillCheque(request.orderId);
                 AlsarenSbpData data = Storage.GetData(request.orderId);
-                // Marks the record as a prepayment, so the polling timer later adds the payment
-                // through ProcessPrepay and not through PayOrder.
-                data.prepayment = true;
-                Storage.Save();
                 if (data != null)
                 {
+                    // Marks the record as a prepayment, so the polling timer later adds the payment
+                    // through ProcessPrepay and not through PayOrder.
+                    data.prepayment = true;
+                    Storage.Save();
                     QrResponse response = data.response;
                     return response?.payload;
                 }
