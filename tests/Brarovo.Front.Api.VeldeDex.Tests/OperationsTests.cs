@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
         }
 
         [Fact]
-        public void GetSbpPaymentUrl_WaitsForTheQr_ThenGivesUpWithNotFound()
+        public async Task GetSbpPaymentUrl_WaitsForTheQr_ThenGivesUpWithNotFound()
         {
             using (f.Set("use_cash_links", false))
             {
@@ -46,7 +46,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
                 Task<string> waiting = Task.Run(() => Call("GetSbpPaymentUrl", order.Id));
                 Thread.Sleep(500);
                 f.Host.PrintBill(order);
-                Assert.Equal(f.QrOf(order.Id).Payload, waiting.Result);
+                Assert.Equal(f.QrOf(order.Id).Payload, await waiting);
 
                 Order none = f.Host.CreateOrder(370);
                 Assert.Equal("NOT FOUND", Assert.Throws<Exception>(() => Call("GetSbpPaymentUrl", none.Id)).Message);
