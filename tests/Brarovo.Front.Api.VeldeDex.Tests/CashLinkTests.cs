@@ -46,6 +46,9 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
             f.Customer("pay", Link("2"));
             Assert.True(PluginFixture.WaitFor(() => order.Status == OrderStatus.Closed));
             Assert.Equal("PAID", PluginFixture.Record(order.Id).payment.paymentStatus);
+
+            Assert.True(f.Host.ReturnOrder(order));
+            Assert.Equal(450m, f.Server.PaymentOrders.Single(o => o.Id == bankOrder.Id).Refunded);
         }
 
         [Fact]
