@@ -19,9 +19,7 @@ namespace Brarovo.Front.Api.Data.Common
 {
     public enum EntityEventType
     {
-        Created,
-        Update,
-        Removed
+        Update
     }
 
     public class EntityChangedEventArgs<T>
