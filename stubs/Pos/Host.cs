@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Xml.Linq;
 using Brarovo.Front.Api;
+using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Screens;
@@ -90,12 +91,6 @@ namespace Stubs.Pos
             Notifications.CafeSessionChanged.OnNext(new EntityChangedEventArgs<ICafeSession>(Session, EntityEventType.Update));
         }
 
-        public void CloseCafeSession()
-        {
-            Session.IsOpen = false;
-            Notifications.CafeSessionChanged.OnNext(new EntityChangedEventArgs<ICafeSession>(Session, EntityEventType.Update));
-        }
-
         public void OpenUserSession(User user) => SetUserSession(user, true);
 
         public void CloseUserSession(User user) => SetUserSession(user, false);
@@ -107,10 +102,16 @@ namespace Stubs.Pos
         {
             Notifications.BeforeOrderBill.OnNext((order, Cashier, this, ViewManager));
             order.Status = OrderStatus.Bill;
-            var bill = new XElement("doc", new XElement("center", "Счёт №" + order.Number), new XElement("pair", "Итого:", order.ResultSum));
-            bill.Add(Notifications.BillChequePrinting.Raise(order.Id).Select(c => c.AfterFooter).Where(e => e != null));
-            Printer.Print(bill);
-            return bill;
+            return Print(Printer, "Счёт №", order, Notifications.BillChequePrinting.Raise(order.Id).Select(c => c.AfterFooter));
+        }
+
+        /// <summary>Prints a bill or cheque of the order with what the plug-ins add under it.</summary>
+        private static XElement Print(IReceiptPrinter printer, string title, Order order, IEnumerable<XElement> additions)
+        {
+            var document = new XElement("doc", new XElement("center", title + order.Number), new XElement("pair", "Итого:", order.ResultSum));
+            document.Add(additions.Where(e => e != null));
+            printer.Print(new ReceiptSlip { Doc = document });
+            return document;
         }
 
         public void CancelBill(Order order)

@@ -118,21 +118,17 @@ namespace Stubs.Pos
         }
 
         public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials)
-        {
-            if (paymentItem.IsExternal)
-            {
-                throw new InvalidOperationException("An external payment item is deleted with DeleteExternalPaymentItem");
-            }
-            var session = new EditSession();
-            session.DeletePaymentItem(paymentItem, order);
-            SubmitChanges(session, credentials);
-        }
+            => Delete(paymentItem, order, credentials, external: false);
 
         public void DeleteExternalPaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials)
+            => Delete(paymentItem, order, credentials, external: true);
+
+        /// <summary>A plain item is deleted with DeletePaymentItem, an external one with DeleteExternalPaymentItem.</summary>
+        private void Delete(IPaymentItem paymentItem, IOrder order, ICredentials credentials, bool external)
         {
-            if (!paymentItem.IsExternal)
+            if (paymentItem.IsExternal != external)
             {
-                throw new InvalidOperationException("Only an external payment item is deleted with DeleteExternalPaymentItem");
+                throw new InvalidOperationException((paymentItem.IsExternal ? "An external" : "A plain") + " payment item is not deleted with " + (external ? "DeleteExternalPaymentItem" : "DeletePaymentItem"));
             }
             var session = new EditSession();
             session.DeletePaymentItem(paymentItem, order);
@@ -204,9 +200,7 @@ namespace Stubs.Pos
             List<IChequeTaskProcessor> processors;
             lock (ChequeTaskProcessors) processors = ChequeTaskProcessors.ToList();
             processors.ForEach(p => p.AfterDoCheckAction(task, new PostResult(), null, viewManager));
-            var cheque = new XElement("doc", new XElement("center", "Кассовый чек №" + order.Number), new XElement("pair", "Итого:", order.ResultSum));
-            cheque.Add(Notifications.CashChequePrinting.Raise(order.Id).Select(c => c.AfterCheque).Where(e => e != null));
-            printer.Print(new Brarovo.Front.Api.Data.Cheques.ReceiptSlip { Doc = cheque });
+            Print(printer, "Кассовый чек №", order, Notifications.CashChequePrinting.Raise(order.Id).Select(c => c.AfterCheque));
             order.Status = OrderStatus.Closed;
             Notifications.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order, EntityEventType.Update));
         }

@@ -23,7 +23,6 @@ namespace Stubs.Services
         {
             public string QrId { get; set; }
             public string QrType { get; set; }
-            public string Account { get; set; }
             public string SbpMerchantId { get; set; }
             public string Order { get; set; }
             public decimal Amount { get; set; }
@@ -237,7 +236,7 @@ namespace Stubs.Services
             {
                 return Error(400, "ERROR.AMOUNT", "A dynamic QR needs a positive amount");
             }
-            var qr = NewQr(type, "AD" + NewId(30), (string)request["account"], (string)request["sbpMerchantId"]);
+            var qr = NewQr(type, "AD" + NewId(30), (string)request["sbpMerchantId"]);
             qr.Order = (string)request["order"];
             qr.AdditionalInfo = (string)request["additionalInfo"];
             if (type == "QRDynamic")
@@ -255,18 +254,17 @@ namespace Stubs.Services
             {
                 return Error(400, "ERROR.QR_ALREADY_BOUND", "QR " + qrId + " is already bound");
             }
-            var qr = NewQr("QRVariable", qrId, (string)request["qrId"], null);
+            var qr = NewQr("QRVariable", qrId, null);
             Console.WriteLine("bank: draft " + qrId + " bound");
             return (200, QrAnswer(qr));
         }
 
-        private Qr NewQr(string type, string qrId, string account, string merchant)
+        private Qr NewQr(string type, string qrId, string merchant)
         {
             var qr = new Qr
             {
                 QrId = qrId,
                 QrType = type,
-                Account = account,
                 SbpMerchantId = merchant,
                 Payload = "https://qr.nspk.ru/" + qrId + "?type=" + (type == "QRDynamic" ? "02" : "01") + "&cur=RUB",
                 QrUrl = Prefix + "api/sbp/v2/qrs/" + qrId

@@ -34,7 +34,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
                     Assert.Equal(f.QrOf(order.Id).Payload, cheque.AfterCheque.Descendants("qrcode").Single().Value);
                     Assert.Equal(shows, Shown("show"));
 
-                    f.Customer("pay", PluginFixture.Record(order.Id).response.qrId);
+                    f.Customer("pay", order.Id);
                     Assert.True(PluginFixture.WaitFor(() => order.Status == OrderStatus.Closed));
                     Assert.Equal(shows + 1, Shown("show"));
                     Assert.Equal(300m, f.Server.Display.Last(e => e.Action == "show").Sum);

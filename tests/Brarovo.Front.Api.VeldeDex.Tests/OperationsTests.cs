@@ -76,7 +76,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
                 Assert.Equal(500m, f.QrOf(order.Id).Amount);
                 Assert.True(PluginFixture.Record(order.Id).prepayment);
 
-                f.Customer("pay", PluginFixture.Record(order.Id).response.qrId);
+                f.Customer("pay", order.Id);
                 Assert.True(PluginFixture.WaitFor(() => order.Items.Any(i => i.IsExternal && i.IsProcessed)));
                 PaymentItem prepay = Assert.Single(order.Items);
                 Assert.Equal(500m, prepay.Sum);

@@ -63,7 +63,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
                 int failures = f.Messages(NoWpf);
                 Assert.False(f.Host.CloseOrder(order));
                 Assert.Equal(failures + 1, f.Messages(NoWpf));
-                f.Customer("pay", PluginFixture.Record(order.Id).response.qrId);
+                f.Customer("pay", order.Id);
                 Assert.True(PluginFixture.WaitFor(() => order.Status == OrderStatus.Closed));
             }
         }

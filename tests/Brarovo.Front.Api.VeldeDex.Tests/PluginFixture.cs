@@ -87,6 +87,9 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
             return true;
         }
 
+        /// <summary>The customer's bank app on the QR the plug-in stored for the order.</summary>
+        public void Customer(string action, Guid orderId) => Customer(action, Record(orderId).response.qrId);
+
         /// <summary>The customer's bank app: pays or declines what is pending on the QR.</summary>
         public void Customer(string action, string qrId)
         {
@@ -114,7 +117,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
         {
             Order order = Host.CreateOrder(sum);
             Host.PrintBill(order);
-            Customer("pay", Record(order.Id).response.qrId);
+            Customer("pay", order.Id);
             Assert.True(WaitFor(() => order.Status == OrderStatus.Closed), "order " + order.Number + " was not paid");
             return order;
         }

@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
             {
                 Order declined = f.Host.CreateOrder(250);
                 f.Host.PrintBill(declined);
-                f.Customer("decline", PluginFixture.Record(declined.Id).response.qrId);
+                f.Customer("decline", declined.Id);
                 Assert.True(PluginFixture.WaitFor(() => PluginFixture.Record(declined.Id).status == OrderStatusEnum.CANCELED));
                 Assert.Equal("DECLINED", PluginFixture.Record(declined.Id).payment.paymentStatus);
                 Assert.Empty(declined.Items);
@@ -47,7 +47,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
                 Order locked = f.Host.CreateOrder(260);
                 f.Host.PrintBill(locked);
                 locked.IsLocked = true;
-                f.Customer("pay", PluginFixture.Record(locked.Id).response.qrId);
+                f.Customer("pay", locked.Id);
                 Assert.True(PluginFixture.WaitFor(() => f.HasMessage("Заказ заблокирован, для добавления оплаты Alsaren QR необходимо выйти из режима заказа")));
                 Assert.Equal(OrderStatusEnum.NEW, PluginFixture.Record(locked.Id).status);
                 locked.IsLocked = false;
@@ -65,13 +65,13 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
                 Order delivery = f.Host.CreateOrder(700, delivery: true, courier: courier);
                 f.Host.AddPayment(delivery, f.Cash, 700);
                 f.Host.PrintBill(delivery);
-                f.Customer("pay", PluginFixture.Record(delivery.Id).response.qrId);
+                f.Customer("pay", delivery.Id);
                 Assert.True(PluginFixture.WaitFor(() => delivery.Status == OrderStatus.Closed));
                 Assert.Equal(f.Sbp, Assert.Single(delivery.Items).Type);
 
                 Order noCourier = f.Host.CreateOrder(710, delivery: true);
                 f.Host.PrintBill(noCourier);
-                f.Customer("pay", PluginFixture.Record(noCourier.Id).response.qrId);
+                f.Customer("pay", noCourier.Id);
                 Assert.True(PluginFixture.WaitFor(() => noCourier.Status == OrderStatus.Closed));
 
                 var notices = f.Server.CourierNotices;
