@@ -746,7 +746,7 @@ namespace Brarovo.Front.Api.VeldeDex
                     return null;
                 }
                 QrRequest request;
-                QrResponse qrResponse = AlsarenSbp.GenerateQR(orderId, sum, out request, number);
+                QrResponse qrResponse = AlsarenSbp.GenerateQR(orderId, sum, out request, number ?? Settings.Default.default_cash_link);
                 if (qrResponse != null)
                 {
                     Storage.AddData(new AlsarenSbpData

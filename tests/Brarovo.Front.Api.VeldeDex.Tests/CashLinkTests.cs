@@ -83,6 +83,28 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
         }
 
         [Fact]
+        public void DefaultCashLink_RegistersABillWithoutAnSbpItem_AndItsPaymentClosesTheOrder()
+        {
+            f.GenerateLinks("D1");
+            // A bill whose link chooser is cancelled leaves no link chosen from earlier bills.
+            Order chosen = f.Host.CreateOrder(480);
+            f.Host.AddPayment(chosen, f.Sbp, 480);
+            f.Host.ViewManager.Answers.Enqueue(null);
+            f.Host.PrintBill(chosen);
+            using (f.Set("default_cash_link", "D1"))
+            {
+                Order order = f.Host.CreateOrder(500);
+                f.Host.PrintBill(order);
+                var bankOrder = f.Server.PaymentOrders.Single(o => o.Id == PluginFixture.Record(order.Id).request.order);
+                Assert.Equal(Link("D1"), bankOrder.QrId);
+                Assert.Equal(500m, bankOrder.Amount);
+
+                f.Customer("pay", Link("D1"));
+                Assert.True(PluginFixture.WaitFor(() => order.Status == OrderStatus.Closed));
+            }
+        }
+
+        [Fact]
         public void CashLinks_CanBeEnteredAsBoundQrIds_RetryingAnUnknownOne_OrAsDraftsToBind()
         {
             f.GenerateLinks("bound");
