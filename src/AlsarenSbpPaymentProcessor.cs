@@ -125,6 +125,7 @@ namespace Brarovo.Front.Api.VeldeDex
         public static bool Cancel { get; set; }
         public void Pay(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
+            WaitWindow wait_window = null;
             try
             {
                 PluginContext.Log.Info("Pay order " + order.Id.ToString());
@@ -198,9 +199,10 @@ namespace Brarovo.Front.Api.VeldeDex
                 }
                 Helper.Show(address.payload, sum);
 
-                // For a new record the generated request is stored. For an existing one the stored
-                // request is taken back, since the polling below needs req.order.
-                if (data0 == null)
+                // A newly generated QR is stored as a new record, which later lookups find first.
+                // For a reused QR the stored request is taken back, since the polling below needs
+                // req.order.
+                if (data0 == null || req != null)
                 {
                     data0 = new AlsarenSbpData
                     {
@@ -254,7 +256,6 @@ namespace Brarovo.Front.Api.VeldeDex
                         }
                     }
                 }
-                WaitWindow wait_window = null;
                 Cancel = false; 
                 // WPF windows must be created on the UI thread. Closing the window by any means
                 // counts as a cancel.
@@ -318,6 +319,11 @@ namespace Brarovo.Front.Api.VeldeDex
             } catch (Exception er)
             {
                 PluginContext.Log.Error(er.ToString());
+                // A failure while waiting closes the wait window, unless it is already closing.
+                if (wait_window != null && !Cancel)
+                {
+                    Application.Current.Dispatcher.Invoke(new Action(() => wait_window.Close()));
+                }
                 throw new global::Brarovo.Front.Api.Exceptions.PaymentActionFailedException(er.Message);
             } finally
             {

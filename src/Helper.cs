@@ -77,12 +77,12 @@ namespace Brarovo.Front.Api.VeldeDex
                 }
                 if (Properties.Settings.Default.qr_display_type == 2)
                 {
-                    var qrCodeData = new QRCodeGenerator().CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
-                    var qrCode = new QRCode(qrCodeData);
+                    using var qrCodeData = new QRCodeGenerator().CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
+                    using var qrCode = new QRCode(qrCodeData);
                     // 20 pixels per QR module gives a large bitmap that the customer screen can
                     // scale down.
-                    var qrBitmap = qrCode.GetGraphic(20);
-                    var stream = new MemoryStream();
+                    using var qrBitmap = qrCode.GetGraphic(20);
+                    using var stream = new MemoryStream();
                     qrBitmap.Save(stream, ImageFormat.Gif);
                     var buffer = stream.ToArray();
                     CustomerQr.Show("СБП", sum, buffer);

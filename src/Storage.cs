@@ -90,6 +90,7 @@ namespace Brarovo.Front.Api.VeldeDex
         public QrResponse response { get; set; }
         public decimal sum { get; set; }
         public QrRequest request { get; set; }
+        [JsonProperty]
         public StateResponse payment { get; internal set; }
         public bool fastfood { get; set; }
         public bool printed { get; set; }

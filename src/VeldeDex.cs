@@ -53,6 +53,7 @@ namespace Brarovo.Front.Api.VeldeDex
         private Timer timer;
         private static AlsarenSbpPaymentProcessor paymentProcessor;
         private string number;
+        private static bool ownsApplication;
 
         public static IPaymentType PaymentType
         {
@@ -230,9 +231,10 @@ namespace Brarovo.Front.Api.VeldeDex
                 }
                 throw new Exception("NOT FOUND");
             }, null, null));
-            // A zero due time makes the first poll run at once. After that, the interval from
-            // settings applies.
-            timer = new Timer(new TimerCallback(state_callback), null, TimeSpan.FromSeconds(0.0), Settings.Default.interval);
+            // The timer is assigned before it is started, since each tick changes it. A zero due
+            // time makes the first poll run at once. After that, the interval from settings applies.
+            timer = new Timer(new TimerCallback(state_callback), null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
+            timer.Change(TimeSpan.FromSeconds(0.0), Settings.Default.interval);
             if (Settings.Default.use_cash_links)
             {
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Райффайзен: Сгенерировать/ввести кассовые ссылки", new Action<ValueTuple<IViewManager, IReceiptPrinter>>(GenerateCashLinks)));
@@ -394,6 +396,11 @@ namespace Brarovo.Front.Api.VeldeDex
                     }
                 }
                 while (enter == 1 && link.response == null && tuple.Item1.ShowYesNoPopup("Не найдена ссылка с qrId: " + qrId, "Повторить ввод?", null, null));
+                // A link the bank gave no QR for, or whose retry was declined, is left out.
+                if (link.response == null)
+                {
+                    continue;
+                }
                 string number;
                 for (;;)
                 {
@@ -504,7 +511,7 @@ namespace Brarovo.Front.Api.VeldeDex
                                                        select a)
                     {
                         IOrder order2 = PluginContext.Operations.TryGetOrderById(data.orderId);
-                        if (order2.Status != OrderStatus.Closed)
+                        if (order2 != null && order2.Status != OrderStatus.Closed)
                         {
                             PluginContext.Log.InfoFormat("Опрашиваю order: {0}", data.orderId);
                             StateResponse stateResponse = AlsarenSbp.GetState(data.response, data.request.order);
@@ -614,10 +621,12 @@ namespace Brarovo.Front.Api.VeldeDex
                                     catch (EntityAlreadyInUseException ex5)
                                     {
                                         // The order is open for editing elsewhere. The cashier is
-                                        // asked to leave the order screen, and the record is not
-                                        // reset to NEW here.
+                                        // asked to leave the order screen, and the record is reset
+                                        // to NEW, so the payment is added on a later tick.
                                         PluginContext.Log.Info(ex5.Message);
                                         PluginContext.Operations.AddWarningMessage("Заказ заблокирован, для добавления оплаты Alsaren QR необходимо выйти из режима заказа", "AlsarenSbpQR", null);
+                                        data.status = OrderStatusEnum.NEW;
+                                        Storage.Save();
                                         continue;
                                     }
                                     catch (PaymentActionFailedException ex6)
@@ -663,7 +672,7 @@ namespace Brarovo.Front.Api.VeldeDex
         {
             try
             {
-                WebClient wb = new WebClient();
+                using WebClient wb = new WebClient();
                 wb.Encoding = Encoding.UTF8;
                 string data = JsonConvert.SerializeObject(new
                 {
@@ -928,11 +937,17 @@ namespace Brarovo.Front.Api.VeldeDex
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
                 uiThreadStartedSignal.WaitOne();
+                ownsApplication = true;
             }
         }
         private static void ShutdownUiDispatcher()
         {
-            // The shutdown is queued on the UI thread. It is not waited for here.
+            // Only an Application this plug-in created is shut down; the host's own is left
+            // running. The shutdown is queued on the UI thread. It is not waited for here.
+            if (!ownsApplication)
+            {
+                return;
+            }
             Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
     }

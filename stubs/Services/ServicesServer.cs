@@ -88,6 +88,9 @@ namespace Stubs.Services
         public IReadOnlyList<DisplayEvent> Display { get { lock (sync) return display.ToList(); } }
         public IReadOnlyList<CourierNotice> CourierNotices { get { lock (sync) return notices.ToList(); } }
 
+        /// <summary>Called with each courier notice as it arrives, before it is answered.</summary>
+        public Action<CourierNotice> CourierNotified { get; set; }
+
         /// <summary>Starts on a free port of this machine, for tests that run it in-process.</summary>
         public static ServicesServer StartOnFreePort(string token, string courierKey)
         {
@@ -407,6 +410,7 @@ namespace Stubs.Services
             }
             var notice = request.ToObject<CourierNotice>();
             notices.Add(notice);
+            CourierNotified?.Invoke(notice);
             Console.WriteLine("courier: order " + notice.OrderNumber + " paid (" + notice.OrderType + "), driver " + notice.DriverId);
             return (200, new { result = "OK" });
         }

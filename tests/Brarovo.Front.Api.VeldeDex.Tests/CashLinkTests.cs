@@ -105,19 +105,21 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
         }
 
         [Fact]
-        public void CashLinks_CanBeEnteredAsBoundQrIds_RetryingAnUnknownOne_OrAsDraftsToBind()
+        public void CashLinks_CanBeEnteredAsBoundQrIds_RetryingOrSkippingAnUnknownOne_OrAsDraftsToBind()
         {
             f.GenerateLinks("bound");
             var bound = f.Server.Qrs.Single(q => q.QrId == Link("bound"));
             f.Host.ViewManager.Answers.Enqueue(1);
-            f.Host.ViewManager.Answers.Enqueue((int?)1);
-            foreach (object answer in new object[] { "ADUNKNOWN", true, bound.QrId, "8" })
+            f.Host.ViewManager.Answers.Enqueue((int?)2);
+            foreach (object answer in new object[] { "ADUNKNOWN", true, bound.QrId, "8", "ADUNKNOWN", false })
             {
                 f.Host.ViewManager.Answers.Enqueue(answer);
             }
+            int done = f.Host.ViewManager.Shown.Count(s => s.StartsWith("Кассовые ссылки сгенерированы"));
             f.Host.PressPluginButton(PluginFixture.GenerateLinksButton);
             Assert.Contains("Не найдена ссылка с qrId: ADUNKNOWN: Повторить ввод?", f.Host.ViewManager.Shown);
             Assert.Equal(bound.Payload, VeldeDex.CashLinksStorage.GetData().Single().response.payload);
+            Assert.Equal(done + 1, f.Host.ViewManager.Shown.Count(s => s.StartsWith("Кассовые ссылки сгенерированы")));
 
             f.Host.ViewManager.Answers.Enqueue(2);
             f.Host.ViewManager.Answers.Enqueue((int?)1);

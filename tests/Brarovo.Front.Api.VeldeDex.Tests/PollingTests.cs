@@ -32,7 +32,7 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
         }
 
         [Fact]
-        public void Polling_CancelsADeclinedQr_AndWaitsWhileTheOrderIsLocked()
+        public void Polling_CancelsADeclinedQr_SkipsAnOrderTheHostLost_AndRetriesALockedOrder()
         {
             using (f.Set("use_cash_links", false))
             {
@@ -52,6 +52,30 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
                 Assert.Equal(OrderStatusEnum.NEW, PluginFixture.Record(locked.Id).status);
                 locked.IsLocked = false;
                 Assert.True(PluginFixture.WaitFor(() => locked.Status == OrderStatus.Closed));
+
+                // A record whose order the host no longer has is passed over.
+                Order lost = f.Host.CreateOrder(270);
+                f.Host.PrintBill(lost);
+                lock (f.Host.Orders) f.Host.Orders.Remove(lost);
+
+                // The delivery order is opened on a terminal while it is being paid, after the
+                // courier notice: the record is polled again and the order paid once it is free.
+                Order delivery = f.Host.CreateOrder(280, delivery: true);
+                f.Host.PrintBill(delivery);
+                int warnings = f.Messages("Заказ заблокирован");
+                f.Server.CourierNotified = notice => delivery.IsLocked = true;
+                try
+                {
+                    f.Customer("pay", delivery.Id);
+                    Assert.True(PluginFixture.WaitFor(() => f.Messages("Заказ заблокирован") > warnings));
+                }
+                finally
+                {
+                    f.Server.CourierNotified = null;
+                }
+                Assert.True(PluginFixture.WaitFor(() => PluginFixture.Record(delivery.Id).status == OrderStatusEnum.NEW));
+                delivery.IsLocked = false;
+                Assert.True(PluginFixture.WaitFor(() => delivery.Status == OrderStatus.Closed));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Newtonsoft.Json;
 using Stubs.Pos;
 using Xunit;
 
@@ -26,15 +27,24 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
             Assert.True(f.HasMessage("could not start the plug-in (failed): FileNotFoundException: Could not load file or assembly 'PresentationFramework"));
 
             // A second plug-in, in fiscal mode, lives in an AppDomain of its own, since the
-            // plug-in's state is static; there it is started and disposed.
+            // plug-in's state is static; there it is started on the records saved by this one,
+            // and disposed.
+            Order paid;
+            using (f.Set("use_cash_links", false))
+            {
+                paid = f.PaidOrder(310);
+            }
             AppDomain domain = AppDomain.CreateDomain("fiscal", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 domain.SetData("server", f.Server.Prefix);
+                domain.SetData("records", JsonConvert.SerializeObject(new[] { PluginFixture.Record(paid.Id) }));
+                domain.SetData("paid", paid.Id);
                 domain.DoCallBack(StartAndDisposeInFiscalMode);
                 Assert.Equal("payment systems: AlsarenSbp/NonFiscal; cheque task processors: 1; " + Operations + "; buttons: 2; notifications: CashChequePrinting"
                     + " OrderChanged ScreenChanged CafeSessionOpening CafeSessionChanged UserSessionChanged OrderBillCancelled BeforeDoCheque", domain.GetData("started"));
                 Assert.Equal("payment systems: ; cheque task processors: 0; operations: ; buttons: 0; notifications:", domain.GetData("disposed"));
+                Assert.Equal("SUCCESS", domain.GetData("payment"));
             }
             finally
             {
@@ -50,8 +60,10 @@ namespace Brarovo.Front.Api.VeldeDex.Tests
             PluginFixture.Settings["use_cash_links"] = true;
             PluginFixture.Settings["fz_54"] = true;
             var host = new Host(Path.Combine(Path.GetTempPath(), "veldedex-tests-" + Guid.NewGuid().ToString("N")));
+            File.WriteAllText(Path.Combine(host.DataDirectory, "data.json"), (string)AppDomain.CurrentDomain.GetData("records"));
             IFrontPlugin plugin = host.LoadPlugin(typeof(VeldeDex));
             AppDomain.CurrentDomain.SetData("started", PluginFixture.Registrations(host));
+            AppDomain.CurrentDomain.SetData("payment", PluginFixture.Record((Guid)AppDomain.CurrentDomain.GetData("paid")).payment?.paymentStatus);
             host.UnloadPlugin(plugin);
             AppDomain.CurrentDomain.SetData("disposed", PluginFixture.Registrations(host));
         }
