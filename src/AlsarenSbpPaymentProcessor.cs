@@ -319,10 +319,16 @@ namespace Brarovo.Front.Api.VeldeDex
             } catch (Exception er)
             {
                 PluginContext.Log.Error(er.ToString());
-                // A failure while waiting closes the wait window, unless it is already closing.
+                // A failure while waiting closes the wait window, unless it is already closing or,
+                // after a payment, already closed.
                 if (wait_window != null && !Cancel)
                 {
-                    Application.Current.Dispatcher.Invoke(new Action(() => wait_window.Close()));
+                    Application.Current.Dispatcher.Invoke(new Action(() => {
+                        if (wait_window.IsVisible)
+                        {
+                            wait_window.Close();
+                        }
+                    }));
                 }
                 throw new global::Brarovo.Front.Api.Exceptions.PaymentActionFailedException(er.Message);
             } finally
