@@ -97,16 +97,16 @@ namespace Brarovo.Front.Api.VeldeDex
                 subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(this));
             }
             subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
-            subscriptions.Push(PluginContext.Notifications.CafeSessionOpening.Subscribe(delegate (ValueTuple<IReceiptPrinter, IViewManager> ctx1)
+            subscriptions.Push(PluginContext.Notifications.CafeSessionOpening.Subscribe(delegate (ValueTuple<IReceiptPrinter, IViewManager> ctx)
             {
                 // Each new cafe session starts with an empty set of stored QR records, so codes
                 // from a previous day are never polled.
                 Storage.RemoveAllData();
                 Storage.Save();
             }));
-            subscriptions.Push(PluginContext.Notifications.CafeSessionChanged.Subscribe(delegate (EntityChangedEventArgs<ICafeSession> ctx1)
+            subscriptions.Push(PluginContext.Notifications.CafeSessionChanged.Subscribe(delegate (EntityChangedEventArgs<ICafeSession> ctx)
             {
-                IUser user = ctx1.Entity.ResponsibleManager;
+                IUser user = ctx.Entity.ResponsibleManager;
                 PluginContext.Log.Info($"UserSessionChanged id: {user?.Id}");
                 if (user != null)
                 {
@@ -234,7 +234,7 @@ namespace Brarovo.Front.Api.VeldeDex
             // The timer is assigned before it is started, since each tick changes it. A zero due
             // time makes the first poll run at once. After that, the interval from settings applies.
             timer = new Timer(new TimerCallback(state_callback), null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
-            timer.Change(TimeSpan.FromSeconds(0.0), Settings.Default.interval);
+            timer.Change(TimeSpan.Zero, Settings.Default.interval);
             if (Settings.Default.use_cash_links)
             {
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Райффайзен: Сгенерировать/ввести кассовые ссылки", new Action<ValueTuple<IViewManager, IReceiptPrinter>>(GenerateCashLinks)));
@@ -425,13 +425,13 @@ namespace Brarovo.Front.Api.VeldeDex
             XElement payload = new XElement("doc");
             using (StreamWriter file = new StreamWriter(path, false))
             {
-                foreach (CashLink a2 in VeldeDex.CashLinksStorage.GetData())
+                foreach (CashLink link in VeldeDex.CashLinksStorage.GetData())
                 {
                     // Each line of the file is "identifier: payload". The printed slip lists
                     // identifier and qrId instead.
-                    file.WriteLine(a2.number + ": " + a2.response.payload);
-                    text = text + a2.number + ": " + a2.response.payload + "\r\n";
-                    payload.Add(new XElement("left", a2.number + ": " + a2.response.qrId));
+                    file.WriteLine(link.number + ": " + link.response.payload);
+                    text = text + link.number + ": " + link.response.payload + "\r\n";
+                    payload.Add(new XElement("left", link.number + ": " + link.response.qrId));
                 }
             }
             tuple.Item1.ShowOkPopup("Кассовые ссылки сгенерированы", "После нажатия кнопки ОК откроется папка с файлом Кассовые ссылки.txt\r\n\r\n" + text, null);
@@ -504,21 +504,21 @@ namespace Brarovo.Front.Api.VeldeDex
                     // Takes a snapshot with ToList, because the loop body changes each record's
                     // status and saves storage. Status is checked again on the snapshot so only
                     // records still NEW are polled.
-                    foreach (AlsarenSbpData data in from a in (from order in Storage.GetData(OrderStatusEnum.NEW)
-                                                                  where order.response != null
-                                                                  select order).ToList<AlsarenSbpData>()
+                    foreach (AlsarenSbpData data in from a in (from record in Storage.GetData(OrderStatusEnum.NEW)
+                                                                  where record.response != null
+                                                                  select record).ToList<AlsarenSbpData>()
                                                        where a.status == OrderStatusEnum.NEW
                                                        select a)
                     {
-                        IOrder order2 = PluginContext.Operations.TryGetOrderById(data.orderId);
-                        if (order2 != null && order2.Status != OrderStatus.Closed)
+                        IOrder order = PluginContext.Operations.TryGetOrderById(data.orderId);
+                        if (order != null && order.Status != OrderStatus.Closed)
                         {
                             PluginContext.Log.InfoFormat("Опрашиваю order: {0}", data.orderId);
                             StateResponse stateResponse = AlsarenSbp.GetState(data.response, data.request.order);
                             PluginContext.Log.InfoFormat("state: {0}", JsonConvert.SerializeObject(stateResponse));
-                            PluginContext.Log.Info(JsonConvert.SerializeObject(order2.Status));
-                            PluginContext.Log.Info(string.Format("Sum was {0} now is {1}", data.sum, order2.ResultSum));
-                            PluginContext.Log.Info("Order " + order2.Status.ToString());
+                            PluginContext.Log.Info(JsonConvert.SerializeObject(order.Status));
+                            PluginContext.Log.Info(string.Format("Sum was {0} now is {1}", data.sum, order.ResultSum));
+                            PluginContext.Log.Info("Order " + order.Status.ToString());
                             if (stateResponse != null)
                             {
                                 if (stateResponse.paymentStatus == "SUCCESS" || stateResponse.paymentStatus == "PAID")
@@ -529,8 +529,8 @@ namespace Brarovo.Front.Api.VeldeDex
                                         // removed first, using the plain or the external delete
                                         // call to match the item's kind. After that the QR payment
                                         // item is set.
-                                        IDeliveryOrder delOrder = order2 as IDeliveryOrder;
-                                        if (delOrder != null && order2.Payments.Count > 0)
+                                        IDeliveryOrder delOrder = order as IDeliveryOrder;
+                                        if (delOrder != null && order.Payments.Count > 0)
                                         {
                                             foreach (IPaymentItem pay in delOrder.Payments)
                                             {
@@ -545,9 +545,9 @@ namespace Brarovo.Front.Api.VeldeDex
                                                     {
                                                         PluginContext.Log.Info(ex.Message);
                                                     }
-                                                    catch (Exception ex2)
+                                                    catch (Exception ex)
                                                     {
-                                                        PluginContext.Log.Error(ex2.ToString());
+                                                        PluginContext.Log.Error(ex.ToString());
                                                     }
                                                 }
                                                 else
@@ -557,13 +557,13 @@ namespace Brarovo.Front.Api.VeldeDex
                                                         PluginContext.Log.Info("DeletePaymentItem " + pay.Type.Name);
                                                         PluginContext.Operations.DeleteExternalPaymentItem(pay, PluginContext.Operations.GetDeliveryOrderById(delOrder.Id), PluginContext.Operations.AuthenticateByPin(Settings.Default.default_pin));
                                                     }
-                                                    catch (EntityAlreadyInUseException ex3)
+                                                    catch (EntityAlreadyInUseException ex)
                                                     {
-                                                        PluginContext.Log.Info(ex3.Message);
+                                                        PluginContext.Log.Info(ex.Message);
                                                     }
-                                                    catch (Exception ex4)
+                                                    catch (Exception ex)
                                                     {
-                                                        PluginContext.Log.Error(ex4.ToString());
+                                                        PluginContext.Log.Error(ex.ToString());
                                                     }
                                                 }
                                             }
@@ -587,13 +587,13 @@ namespace Brarovo.Front.Api.VeldeDex
                                                 // If the delivery order has no courier, the
                                                 // notification goes to the user id saved when the
                                                 // cafe session changed.
-                                                SendDriverNotification(order2.Number, delOrder.Courier?.Id ?? Settings.Default.user_id);
+                                                SendDriverNotification(order.Number, delOrder.Courier?.Id ?? Settings.Default.user_id);
                                             }
                                             data.payment = stateResponse;
                                             Storage.Save();
                                             PluginContext.Log.Info("Process prepay");
                                             PluginContext.Operations.ProcessPrepay(PluginContext.Operations.GetOrderById(data.orderId), PluginContext.Operations.GetOrderById(data.orderId).Payments.FirstOrDefault((IPaymentItem a) => a.Type.Id == VeldeDex.PaymentType.Id), PluginContext.Operations.AuthenticateByUser(), null, null);
-                                            PluginContext.Operations.AddNotificationMessage("Order " + order2.Number.ToString() + " was paid", "AlsarenSbp", null);
+                                            PluginContext.Operations.AddNotificationMessage("Order " + order.Number.ToString() + " was paid", "AlsarenSbp", null);
                                         }
                                         else
                                         {
@@ -606,40 +606,40 @@ namespace Brarovo.Front.Api.VeldeDex
                                             if (delOrder != null && !string.IsNullOrEmpty(Settings.Default.driver_notification_server))
                                             {
                                                 PluginContext.Log.Info("Courier: " + JsonConvert.SerializeObject(delOrder.Courier));
-                                                SendDriverNotification(order2.Number, delOrder.Courier?.Id ?? Settings.Default.user_id);
+                                                SendDriverNotification(order.Number, delOrder.Courier?.Id ?? Settings.Default.user_id);
                                             }
                                             data.payment = stateResponse;
                                             Storage.Save();
                                             PluginContext.Operations.PayOrder(PluginContext.Operations.GetOrderById(data.orderId), true, PluginContext.Operations.AuthenticateByUser(), null);
-                                            PluginContext.Operations.AddNotificationMessage("Order " + order2.Number.ToString() + " was paid", "AlsarenSbp", null);
+                                            PluginContext.Operations.AddNotificationMessage("Order " + order.Number.ToString() + " was paid", "AlsarenSbp", null);
                                         }
                                         // A handled success skips the cancel check below, which
                                         // would otherwise treat SUCCESS or PAID as a final
                                         // non-pending status.
                                         continue;
                                     }
-                                    catch (EntityAlreadyInUseException ex5)
+                                    catch (EntityAlreadyInUseException ex)
                                     {
                                         // The order is open for editing elsewhere. The cashier is
                                         // asked to leave the order screen, and the record is reset
                                         // to NEW, so the payment is added on a later tick.
-                                        PluginContext.Log.Info(ex5.Message);
+                                        PluginContext.Log.Info(ex.Message);
                                         PluginContext.Operations.AddWarningMessage("Заказ заблокирован, для добавления оплаты Alsaren QR необходимо выйти из режима заказа", "AlsarenSbpQR", null);
                                         data.status = OrderStatusEnum.NEW;
                                         Storage.Save();
                                         continue;
                                     }
-                                    catch (PaymentActionFailedException ex6)
+                                    catch (PaymentActionFailedException ex)
                                     {
-                                        PluginContext.Log.Error(ex6.ToString());
-                                        PluginContext.Operations.AddWarningMessage(ex6.Message, "AlsarenSbpQR", null);
+                                        PluginContext.Log.Error(ex.ToString());
+                                        PluginContext.Operations.AddWarningMessage(ex.Message, "AlsarenSbpQR", null);
                                         data.status = OrderStatusEnum.NEW;
                                         Storage.Save();
                                         continue;
                                     }
-                                    catch (Exception ex7)
+                                    catch (Exception ex)
                                     {
-                                        PluginContext.Log.Error(ex7.ToString());
+                                        PluginContext.Log.Error(ex.ToString());
                                         data.status = OrderStatusEnum.NEW;
                                         Storage.Save();
                                         continue;
@@ -659,9 +659,9 @@ namespace Brarovo.Front.Api.VeldeDex
                     }
                 }
             }
-            catch (Exception ex8)
+            catch (Exception ex)
             {
-                PluginContext.Log.Error(ex8.ToString());
+                PluginContext.Log.Error(ex.ToString());
             }
             finally
             {
@@ -770,9 +770,9 @@ namespace Brarovo.Front.Api.VeldeDex
                     if (!Settings.Default.use_cash_links)
                     {
                         XElement payload = new XElement("doc");
-                        XElement xElement = new XElement("qrcode", qrResponse.payload);
-                        xElement.SetAttributeValue("size", Settings.Default.qrsize);
-                        payload.Add(xElement);
+                        XElement qrcode = new XElement("qrcode", qrResponse.payload);
+                        qrcode.SetAttributeValue("size", Settings.Default.qrsize);
+                        payload.Add(qrcode);
                         payload.Add(new XElement("center", Settings.Default.text));
                         if (!use_fz54 && !(order is IDeliveryOrder))
                         {
