@@ -90,7 +90,7 @@ namespace Brarovo.Front.Api.VeldeDex
             // cheque. With fz54, closed or deleted orders are watched instead.
             if (!use_fz54)
             {
-                subscriptions.Push(PluginContext.Notifications.BillChequePrinting.Subscribe(new Func<Guid, BillCheque>(this.BillCheque)));
+                subscriptions.Push(PluginContext.Notifications.BillChequePrinting.Subscribe(this.BillCheque));
             }
             if (use_fz54)
             {
@@ -126,7 +126,7 @@ namespace Brarovo.Front.Api.VeldeDex
                     {
                         return role.Trim();
                     })
-                    .ToArray<string>();
+                    .ToArray();
                     foreach (IUser user in users)
                     {
                         PluginContext.Log.Info($"User {user.Name} session is {user.IsSessionOpen}");
@@ -146,9 +146,9 @@ namespace Brarovo.Front.Api.VeldeDex
                 }
             }));
             subscriptions.Push(PluginContext.Notifications.OrderBillCancelled.Select(context => context.Order).Subscribe(new OrderBillWatcher()));
-            subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(new Func<Guid, CashCheque>(this.CashCheque)));
+            subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(this.CashCheque));
             subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
-            subscriptions.Push(PluginContext.Notifications.BeforeDoCheque.Subscribe(new Action<ValueTuple<IOrder, IReadOnlyCollection<IPaymentItem>, IOperationService, IViewManager>>(this.BeforeDoCheque)));
+            subscriptions.Push(PluginContext.Notifications.BeforeDoCheque.Subscribe(this.BeforeDoCheque));
             // Waits up to 3 seconds, checking every 100 ms, for a QR record of this order. A PAID
             // record is checked before a NEW one, so a paid order still returns its link. If
             // neither appears in time, it throws "NOT FOUND".
@@ -233,11 +233,11 @@ namespace Brarovo.Front.Api.VeldeDex
             }, null, null));
             // The timer is assigned before it is started, since each tick changes it. A zero due
             // time makes the first poll run at once. After that, the interval from settings applies.
-            timer = new Timer(new TimerCallback(state_callback), null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
+            timer = new Timer(state_callback, null, Timeout.InfiniteTimeSpan, Settings.Default.interval);
             timer.Change(TimeSpan.Zero, Settings.Default.interval);
             if (Settings.Default.use_cash_links)
             {
-                subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Райффайзен: Сгенерировать/ввести кассовые ссылки", new Action<ValueTuple<IViewManager, IReceiptPrinter>>(GenerateCashLinks)));
+                subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Райффайзен: Сгенерировать/ввести кассовые ссылки", GenerateCashLinks));
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Райффайзен: Кассовая ссылка по умолчанию", delegate ((IViewManager, IReceiptPrinter) callback)
                 {
                     string number = Settings.Default.default_cash_link;
@@ -269,7 +269,7 @@ namespace Brarovo.Front.Api.VeldeDex
                 }));
                 if (!use_fz54)
                 {
-                    subscriptions.Push(PluginContext.Notifications.BeforeOrderBill.Subscribe(new Action<ValueTuple<IOrder, IUser, IOperationService, IViewManager>>(BeforeOrderBill)));
+                    subscriptions.Push(PluginContext.Notifications.BeforeOrderBill.Subscribe(BeforeOrderBill));
                 }
             }
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -332,7 +332,7 @@ namespace Brarovo.Front.Api.VeldeDex
                             {
                                 // The chooser returns null when cancelled, which ends the method
                                 // with no link selected.
-                                number = context.Item4.ShowChooserPopup<string>("Выберите ссылку", VeldeDex.CashLinksStorage.GetData().Select((CashLink a) => a.number).ToList<string>(), (string a) => a, null, ButtonWidth.FloatableToContent);
+                                number = context.Item4.ShowChooserPopup("Выберите ссылку", VeldeDex.CashLinksStorage.GetData().Select((CashLink a) => a.number).ToList(), (string a) => a, null, ButtonWidth.FloatableToContent);
                                 if (string.IsNullOrEmpty(number))
                                 {
                                     return;
@@ -506,7 +506,7 @@ namespace Brarovo.Front.Api.VeldeDex
                     // records still NEW are polled.
                     foreach (AlsarenSbpData data in from a in (from record in Storage.GetData(OrderStatusEnum.NEW)
                                                                   where record.response != null
-                                                                  select record).ToList<AlsarenSbpData>()
+                                                                  select record).ToList()
                                                        where a.status == OrderStatusEnum.NEW
                                                        select a)
                     {
@@ -734,7 +734,7 @@ namespace Brarovo.Front.Api.VeldeDex
                     // Payment type names are separated by '|'. A delivery order with payments gets
                     // a QR only if at least one of them is a listed type. With no payments, it
                     // always gets one.
-                    List<string> payment_types = Settings.Default.payment_types_for_qr.Split('|').ToList<string>();
+                    List<string> payment_types = Settings.Default.payment_types_for_qr.Split('|').ToList();
                     if (payments.Count > 0 && !payments.Any((IPaymentItem x) => payment_types.Contains(x.Type.Name)))
                     {
                         PluginContext.Log.Info($"Не формируем QR для заказа {deliveryOrder.Number} с типами оплаты: {payments.Select((IPaymentItem a) => a.Type.Name).Aggregate((string a, string b) => a + "," + b)}");
@@ -862,7 +862,7 @@ namespace Brarovo.Front.Api.VeldeDex
                 else
                 {
                     PluginContext.Log.InfoFormat("Change type {0}", paymentItem.Type.Name);
-                    session.ChangePaymentItemSum(sum, new decimal?(min), new decimal?(max), paymentItem, order);
+                    session.ChangePaymentItemSum(sum, min, max, paymentItem, order);
                 }
                 operations.SubmitChanges(session, operations.AuthenticateByPin(Settings.Default.default_pin));
                 return;
