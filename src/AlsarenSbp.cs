@@ -37,11 +37,11 @@ namespace Brarovo.Front.Api.VeldeDex
                     {
                         return null;
                     }
-                    var res4 = Send("/api/payment/v1/orders",
+                    var orderRes = Send("/api/payment/v1/orders",
                       new { orderId = request.order, amount = sum, comment = "Order from IIKO " + order.Number, qr = new { id = data.response.qrId, additionalInfo = "Order from IIKO " + order.Number }, extra = new { apiClient = "Brarovo.Front.Api.VeldeDex", apiClientVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString() } });
 
                     // Only null from Send counts as failure. The returned body is not parsed here.
-                    if (res4 == null)
+                    if (orderRes == null)
                     {
                         return null;
                     }
@@ -60,13 +60,13 @@ namespace Brarovo.Front.Api.VeldeDex
                     sbpMerchantId = Settings.Default.merchant
                 };
 
-                string res3 = Send("/api/sbp/v2/qrs", request);
-                if (res3 == null)
+                string res = Send("/api/sbp/v2/qrs", request);
+                if (res == null)
                 {
                     return null;
                 }
 
-                return JsonConvert.DeserializeObject<QrResponse>(res3);
+                return JsonConvert.DeserializeObject<QrResponse>(res);
             }
             catch (Exception e)
             {
@@ -87,24 +87,21 @@ namespace Brarovo.Front.Api.VeldeDex
             PluginContext.Log.Info("GetState " + response.qrId);
             if (Settings.Default.use_cash_links)
             {
-                string res1 = Get("/api/payment/v1/orders/" + order);
-                if (res1 == null) return null;
-                var responseObject1 = JsonConvert.DeserializeObject<OrderStateResponse>(res1);
+                string orderRes = Get("/api/payment/v1/orders/" + order);
+                if (orderRes == null) return null;
+                var orderState = JsonConvert.DeserializeObject<OrderStateResponse>(orderRes);
                 return new StateResponse
                 {
                     order = order,
-                    additionalInfo = responseObject1.qr?.additionalInfo,
-                    amount = responseObject1.amount,
-                    qrId = responseObject1.qr?.id,
-                    paymentStatus = responseObject1.status?.value
+                    additionalInfo = orderState.qr?.additionalInfo,
+                    amount = orderState.amount,
+                    qrId = orderState.qr?.id,
+                    paymentStatus = orderState.status?.value
                 };
             }
-            var stateRequest = new StateRequest();
-            stateRequest.qrId = response.qrId;
             string res = Get("/api/sbp/v1/qr/" + response.qrId + "/payment-info");
             if (res == null) return null;
-            var responseObject = JsonConvert.DeserializeObject<StateResponse>(res);
-            return responseObject;
+            return JsonConvert.DeserializeObject<StateResponse>(res);
 
         }
 
@@ -227,16 +224,16 @@ namespace Brarovo.Front.Api.VeldeDex
                     };
 
                     // A new GUID in the path makes every call a separate refund request.
-                    var res3 = Send("/api/payments/v1/orders/" + data.request.order + "/refunds/" + Guid.NewGuid(), refundRequest);
+                    var res = Send("/api/payments/v1/orders/" + data.request.order + "/refunds/" + Guid.NewGuid(), refundRequest);
                     data.status = OrderStatusEnum.CANCELED;
                     Storage.Save();
-                    if (res3 == null)
+                    if (res == null)
                     {
                         return;
                     }
                     // The result is discarded. A body that is not valid JSON throws to the caller
                     // after the status has already been saved.
-                    JsonConvert.DeserializeObject<RefundResponse>(res3);
+                    JsonConvert.DeserializeObject<RefundResponse>(res);
                 }
                 else
                 {
@@ -246,14 +243,14 @@ namespace Brarovo.Front.Api.VeldeDex
                         order = data.request.order,
                         refundId = Guid.NewGuid().ToString()
                     };
-                    var res3 = Send("/api/sbp/v1/refund", refundRequest);
+                    var res = Send("/api/sbp/v1/refund", refundRequest);
                     data.status = OrderStatusEnum.CANCELED;
                     Storage.Save();
-                    if (res3 == null)
+                    if (res == null)
                     {
                         return;
                     }
-                    JsonConvert.DeserializeObject<RefundResponse>(res3);
+                    JsonConvert.DeserializeObject<RefundResponse>(res);
                 }
             }
 
@@ -283,27 +280,27 @@ namespace Brarovo.Front.Api.VeldeDex
                 qrType = "QRVariable",
                 sbpMerchantId = Settings.Default.merchant
             };
-            string res1 = Send("/api/sbp/v2/qrs", request);
+            string newQrRes = Send("/api/sbp/v2/qrs", request);
 
-            if (res1 == null)
+            if (newQrRes == null)
             {
                 return null;
             }
 
-            return JsonConvert.DeserializeObject<QrResponse>(res1);
+            return JsonConvert.DeserializeObject<QrResponse>(newQrRes);
         }
 
         internal static QrResponse LinkDraft(string qrId)
         {
             var request = new { qrId = Settings.Default.account };
-            string res1 = Send("/api/sbp/v1/qr-drafts/" + qrId, request);
+            string res = Send("/api/sbp/v1/qr-drafts/" + qrId, request);
 
-            if (res1 == null)
+            if (res == null)
             {
                 return null;
             }
 
-            return JsonConvert.DeserializeObject<QrResponse>(res1);
+            return JsonConvert.DeserializeObject<QrResponse>(res);
         }
     }
 }
