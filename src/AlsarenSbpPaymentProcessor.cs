@@ -97,20 +97,14 @@ namespace Brarovo.Front.Api.VeldeDex
             // reflects what the QR asked for rather than the order total.
             var paymentData = Storage.GetData(order.Id);
 
-            IOperationService operationService1 = operationService;
             decimal sum;
             if (paymentData != null)
                 sum = paymentData.sum;
             else
                 sum = order.ResultSum;
-            var newSum = new decimal?(0m);
-            var orderResultSum = new decimal?(order.ResultSum);
-            IPaymentItem paymentItem1 = paymentItem;
-            var order1 = order;
             // The sum change runs as the user authenticated by the configured default PIN, not as
             // the cashier passed in.
-            var cashier1 = operationService.AuthenticateByPin(Properties.Settings.Default.default_pin);
-            operationService1.ChangePaymentItemSum(sum, newSum, orderResultSum, paymentItem1, order1, cashier1);
+            operationService.ChangePaymentItemSum(sum, 0m, order.ResultSum, paymentItem, order, operationService.AuthenticateByPin(Settings.Default.default_pin));
         }
 
         public bool OnPreliminaryPaymentEditing(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
@@ -136,20 +130,20 @@ namespace Brarovo.Front.Api.VeldeDex
                     throw new PaymentActionFailedException("Смена закрыта");
                 }
 
-                var data0 = Storage.GetData(order.Id);
+                var data = Storage.GetData(order.Id);
 
                 QrResponse address = null;
                 string number = null;
                 // A stored QR is reused only if it was made for exactly this sum and was not
                 // cancelled. Otherwise a new QR is generated below.
-                if (data0 != null && data0.sum == sum && data0.status != OrderStatusEnum.CANCELED)
+                if (data != null && data.sum == sum && data.status != OrderStatusEnum.CANCELED)
                 {
-                    address = data0.response;
+                    address = data.response;
                 }
 
                 // A cash link is chosen only for an order with no stored record. A record whose
                 // sum differs gets a new QR with number still null.
-                if (data0 == null)
+                if (data == null)
                 {
                     PluginContext.Log.Info("попали сюда потому что data null");
                     if (Settings.Default.use_cash_links)
@@ -202,9 +196,9 @@ namespace Brarovo.Front.Api.VeldeDex
                 // A newly generated QR is stored as a new record, which later lookups find first.
                 // For a reused QR the stored request is taken back, since the polling below needs
                 // req.order.
-                if (data0 == null || req != null)
+                if (data == null || req != null)
                 {
-                    data0 = new AlsarenSbpData
+                    data = new AlsarenSbpData
                     {
                         orderId = order.Id,
                         response = address,
@@ -212,10 +206,10 @@ namespace Brarovo.Front.Api.VeldeDex
                         request = req,
                         fastfood = true
                     };
-                    Storage.AddData(data0);
+                    Storage.AddData(data);
                 } else
                 {
-                    req = data0.request;
+                    req = data.request;
                 }
                 // Saved before printing and polling, so a crash while waiting still leaves the QR
                 // available for reuse or silent payment.
@@ -223,13 +217,13 @@ namespace Brarovo.Front.Api.VeldeDex
                 // The printed flag is set before Print is called, so a print failure still counts
                 // as printed and the slip is not reprinted on retry. Nothing is printed when
                 // use_fz54 is on.
-                if (!data0.printed)
+                if (!data.printed)
                 {
                     if (Settings.Default.print_on_receipt_printer)
                     {
                         if (!VeldeDex.use_fz54)
                         {
-                            data0.printed = true;
+                            data.printed = true;
                             XElement qrcode = new XElement("qrcode", address.payload);
                             qrcode.SetAttributeValue("size", Settings.Default.qrsize);
                             XElement doc = new XElement("doc",
@@ -303,8 +297,8 @@ namespace Brarovo.Front.Api.VeldeDex
                 // once. Any other outcome is reported to the host as a cancellation.
                 if (state?.paymentStatus == "SUCCESS" || state?.paymentStatus == "PAID")
                 {
-                    data0.status = OrderStatusEnum.PAID;
-                    data0.payment = state;
+                    data.status = OrderStatusEnum.PAID;
+                    data.payment = state;
                     Storage.Save();
                 } else
                 {
@@ -330,7 +324,7 @@ namespace Brarovo.Front.Api.VeldeDex
                         }
                     }));
                 }
-                throw new global::Brarovo.Front.Api.Exceptions.PaymentActionFailedException(er.Message);
+                throw new PaymentActionFailedException(er.Message);
             } finally
             {
                 // Hides the QR display on every exit path, including errors and cancels.
@@ -346,11 +340,11 @@ namespace Brarovo.Front.Api.VeldeDex
                 PluginContext.Log.Info("CafeSession is closed");
                 throw new PaymentActionFailedException("Смена закрыта");
             }
-            var data0 = Storage.GetData(order.Id);
-            PluginContext.Log.Info(JsonConvert.SerializeObject(data0));
+            var data = Storage.GetData(order.Id);
+            PluginContext.Log.Info(JsonConvert.SerializeObject(data));
             // Treats a record already marked PAID as done, so the bank is not asked to charge
             // again.
-            if (data0?.status == OrderStatusEnum.PAID)
+            if (data?.status == OrderStatusEnum.PAID)
             {
                 PluginContext.Log.Info("PaySilently PAID");
                 return;
@@ -376,7 +370,7 @@ namespace Brarovo.Front.Api.VeldeDex
             } catch (Exception er)
             {
                 PluginContext.Log.Error(er.ToString());
-                throw new global::Brarovo.Front.Api.Exceptions.PaymentActionFailedException(er.Message);
+                throw new PaymentActionFailedException(er.Message);
             }
         }
 
