@@ -212,9 +212,7 @@ namespace Brarovo.Front.Api.VeldeDex
         {
             try
             {
-                var qrInHex = new System.Collections.Generic.List<byte>();
-                qrInHex.AddRange(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
-                Send(qrInHex.ToArray());
+                Send(Encoding.UTF8.GetBytes("[QR]" + qr + "\r\n"));
             }
             catch (Exception ex)
             {
@@ -226,9 +224,7 @@ namespace Brarovo.Front.Api.VeldeDex
         {
             try
             {
-                var qrInHex = new System.Collections.Generic.List<byte>();
-                qrInHex.AddRange(Encoding.UTF8.GetBytes("[V]\r\n"));
-                Send(qrInHex.ToArray());
+                Send(Encoding.UTF8.GetBytes("[V]\r\n"));
             }
             catch (Exception ex)
             {
@@ -239,9 +235,7 @@ namespace Brarovo.Front.Api.VeldeDex
         {
             try
             {
-                var qrInHex = new System.Collections.Generic.List<byte>();
-                qrInHex.AddRange(Encoding.UTF8.GetBytes("[CQ]\r\n"));
-                Send(qrInHex.ToArray());
+                Send(Encoding.UTF8.GetBytes("[CQ]\r\n"));
             }
             catch (Exception ex)
             {
@@ -252,9 +246,7 @@ namespace Brarovo.Front.Api.VeldeDex
         {
             try
             {
-                var qrInHex = new System.Collections.Generic.List<byte>();
-                qrInHex.AddRange(Encoding.UTF8.GetBytes("[OFF]\r\n"));
-                Send(qrInHex.ToArray());
+                Send(Encoding.UTF8.GetBytes("[OFF]\r\n"));
             }
             catch (Exception ex)
             {
@@ -300,7 +292,7 @@ namespace Brarovo.Front.Api.VeldeDex
         {
             try
             {
-                var nums = Encoding.UTF8.GetBytes(qr);
+                var qrBytes = Encoding.UTF8.GetBytes(qr);
                 var qrInByte = new System.Collections.Generic.List<byte>();
                 qrInByte.Add(0x02);
                 qrInByte.Add(0xf2);
@@ -308,9 +300,9 @@ namespace Brarovo.Front.Api.VeldeDex
                 // Shifting an int right by 31 gives 0 for any non-negative length, so this byte is
                 // always 0. Because only the low byte of the length follows, payloads over 255
                 // bytes have their length truncated.
-                qrInByte.Add((byte)(nums.Length >> 31));
-                qrInByte.Add((byte)(nums.Length & 0xFF));
-                qrInByte.AddRange(nums);
+                qrInByte.Add((byte)(qrBytes.Length >> 31));
+                qrInByte.Add((byte)(qrBytes.Length & 0xFF));
+                qrInByte.AddRange(qrBytes);
                 qrInByte.Add(0x02);
                 qrInByte.Add(0xf2);
                 qrInByte.Add(0x03);
@@ -326,8 +318,8 @@ namespace Brarovo.Front.Api.VeldeDex
             try
             {
                 // Fixed clear-screen frame sent to the device as it stands.
-                var qrInHex = new byte[] { 0x02, 0xf0, 0x03, 0x43, 0x4c, 0x53, 0x03 };
-                Send(qrInHex);
+                var frame = new byte[] { 0x02, 0xf0, 0x03, 0x43, 0x4c, 0x53, 0x03 };
+                Send(frame);
             }
             catch (Exception ex)
             {

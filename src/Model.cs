@@ -122,7 +122,7 @@ namespace Brarovo.Front.Api.VeldeDex
             storage.Save();
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }

@@ -30,22 +30,22 @@ namespace Brarovo.Front.Api.VeldeDex.Helpers
         {
             // Creates and saves the client id on first use, so later sign-ins by the current user
             // reuse one stable id.
-            if (Brarovo.Front.Api.VeldeDex.Properties.Settings.Default.client_id == Guid.Empty)
+            if (Settings.Default.client_id == Guid.Empty)
             {
-                Brarovo.Front.Api.VeldeDex.Properties.Settings.Default.client_id = Guid.NewGuid();
-                Brarovo.Front.Api.VeldeDex.Properties.Settings.Default.Save();
+                Settings.Default.client_id = Guid.NewGuid();
+                Settings.Default.Save();
             }
 
             // An empty user id means no current user is stored; PIN sign-in is used instead of
             // failing.
-            if (Brarovo.Front.Api.VeldeDex.Properties.Settings.Default.user_id == Guid.Empty)
+            if (Settings.Default.user_id == Guid.Empty)
             {
                 _logger.Warn("Current user is not set, falling back to PIN authentication. Reopen the session");
 
                 return PluginContext.Operations.AuthenticateByPin(SettingsSecretWrapper.Pin);
             }
 
-            IUser user = PluginContext.Operations.TryGetUserById(Brarovo.Front.Api.VeldeDex.Properties.Settings.Default.user_id);
+            IUser user = PluginContext.Operations.TryGetUserById(Settings.Default.user_id);
 
             // A stored id with no matching user is an error, unlike a missing id, which falls back
             // to the PIN.
@@ -54,7 +54,7 @@ namespace Brarovo.Front.Api.VeldeDex.Helpers
                 throw new Exception("Пользователь не найден. Переоткройте смену");
             }
 
-            return PluginContext.Operations.AuthenticateByUser(user, Brarovo.Front.Api.VeldeDex.Properties.Settings.Default.client_id);
+            return PluginContext.Operations.AuthenticateByUser(user, Settings.Default.client_id);
         }
     }
 }
